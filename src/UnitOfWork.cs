@@ -1,5 +1,6 @@
 using Microsoft.Data.SqlClient;
 using System.Data;
+using System.Data.SqlTypes;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -143,6 +144,7 @@ public class UnitOfWork
             SqlDbType.Bit => "BIT",
             SqlDbType.DateTime => "DATETIME",
             SqlDbType.Date => "DATE",
+            SqlDbType.Decimal when param.Precision == 0 && param.Value is decimal d => $"DECIMAL({new SqlDecimal(d).Precision},{new SqlDecimal(d).Scale})",
             SqlDbType.Decimal => $"DECIMAL({param.Precision},{param.Scale})",
             SqlDbType.UniqueIdentifier => "UNIQUEIDENTIFIER",
             SqlDbType.TinyInt => "TINYINT",
