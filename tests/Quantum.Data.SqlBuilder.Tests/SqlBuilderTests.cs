@@ -1,4 +1,3 @@
-using Microsoft.Data.SqlClient;
 using Quantum.Data.Core.Attributes;
 using System.Data;
 
