@@ -175,7 +175,7 @@ public class SqlBuilder
     public SqlBuilder WhereIn<T>(string column, IEnumerable<T> values)
     {
         var valueList = values.ToList();
-        if (!valueList.Any()) return this;
+        if (!valueList.Any()) { _whereClauses.Add("1 = 0"); return this; }
         var paramNames = new List<string>();
         foreach (var value in valueList)
         {
@@ -461,7 +461,8 @@ public class SqlBuilder
             for (int i = 0; i < subBuilder._whereClauses.Count; i++)
                 subBuilder._whereClauses[i] = Regex.Replace(subBuilder._whereClauses[i], @"@\w+", m => paramNameMap.TryGetValue(m.Value, out var mapped) ? mapped : m.Value);
 
-            var subClause = string.Join(subBuilder._useOrLogic ? " OR " : " AND ", subBuilder._whereClauses);
+            var subClause = string.Join(subBuilder._useOrLogic ? " OR " : " AND ", subBuilder._whereClauses.Where(c => !c.StartsWith("AND ") && !c.StartsWith("OR ")));
+            foreach (var nestedGroup in subBuilder._whereClauses.Where(c => c.StartsWith("AND ") || c.StartsWith("OR "))) subClause += " " + nestedGroup;
             var groupClause = $"({subClause})";
 
             if (_whereClauses.Any())
@@ -490,7 +491,6 @@ public class SqlBuilder
     private DataTable ToDataTable<T>(IEnumerable<T> values) where T : class
     {
         var dataTable = new DataTable();
-        if (!values.Any()) return dataTable;
 
         var properties = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance)
                                   .Where(p => p.GetCustomAttribute<IgnoreAttribute>() is null)
@@ -502,6 +502,7 @@ public class SqlBuilder
             var propType = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
             dataTable.Columns.Add(name, propType);
         }
+        if (!values.Any()) return dataTable;
 
         foreach (var item in values)
         {
@@ -536,6 +537,7 @@ public class SqlBuilder
             case SqlCommandType.Insert:
                 sb.Append($"INSERT INTO {_tableName} ({string.Join(", ", _values.Keys)}) ");
                 sb.Append($"VALUES ({string.Join(", ", _values.Keys.Select(k => "@" + k))})");
+                _parameters.RemoveAll(p => _values.Keys.Any(k => "@" + k == p.ParameterName));
                 foreach (var kvp in _values) _parameters.Add(new SqlParameter("@" + kvp.Key, kvp.Value ?? DBNull.Value));
                 break;
             case SqlCommandType.Update:
@@ -545,6 +547,7 @@ public class SqlBuilder
                 {
                     var pName = "@set_" + kvp.Key;
                     setClauses.Add($"{kvp.Key} = {pName}");
+                    _parameters.RemoveAll(p => p.ParameterName == pName);
                     _parameters.Add(new SqlParameter(pName, kvp.Value ?? DBNull.Value));
                 }
                 sb.Append(string.Join(", ", setClauses));

@@ -1,6 +1,7 @@
 using Microsoft.Data.SqlClient;
 using System.Data;
 using System.Data.SqlTypes;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -168,10 +169,10 @@ public class UnitOfWork
     {
         if (value is null || value == DBNull.Value) return "NULL";
         if (value is bool b) return b ? "1" : "0";
-        if (value is int or long or decimal or double or float or byte) return value.ToString()!;
+        if (value is int or long or decimal or double or float or byte) return Convert.ToString(value, CultureInfo.InvariantCulture)!;
         if (value is byte[] bytes)
         { if (bytes.Length == 0) return "0x"; var sb = new StringBuilder(bytes.Length * 2 + 2); sb.Append("0x"); foreach (byte by in bytes) sb.Append(by.ToString("X2")); return sb.ToString(); }
-        if (value is DateTime dt) return $"'{dt:yyyy-MM-dd HH:mm:ss}'";
+        if (value is DateTime dt) return $"'{dt.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture)}'";
         if (value is Guid guid) return $"'{guid}'";
         return $"N'{value.ToString()!.Replace("'", "''")}'";
     }

@@ -56,20 +56,20 @@ public class SqlBuilderTests
 
         var groups = new SqlBuilder().Select().From("T").Where("A", "=", 1)
             .AndGroup(g => g.Where("B", "=", 2).OrWhere("C", "=", 3))
-            .OrGroup(g => g.Where("D", "=", 4).And("E", "=", 5))
+            .OrGroup(g => g.Where("D", "=", 4).And("E", "=", 5).OrGroup(h => h.Where("F", "=", 6)))
             .Build();
-        Assert.Equal("SELECT * FROM T WHERE A = @p0 AND (B = @p1 OR C = @p2) OR (D = @p3 AND E = @p4)", groups.CommandText);
-        Assert.Equal([("@p0", 1), ("@p1", 2), ("@p2", 3), ("@p3", 4), ("@p4", (object)5)], Params(groups));
+        Assert.Equal("SELECT * FROM T WHERE A = @p0 AND (B = @p1 OR C = @p2) OR (D = @p3 AND E = @p4 OR (F = @p5))", groups.CommandText);
+        Assert.Equal([("@p0", 1), ("@p1", 2), ("@p2", 3), ("@p3", 4), ("@p4", 5), ("@p5", (object)6)], Params(groups));
     }
 
     /// <summary>
-    /// Un WhereIn vacío o un grupo vacío no añaden cláusula; un grupo como primera condición va sin operador.
+    /// Un WhereIn vacío no deja pasar ninguna fila; un grupo vacío no añade cláusula; un grupo como primera condición va sin operador.
     /// </summary>
     [Fact]
     public void Where_EmptyInAndGroups()
     {
-        var empty = new SqlBuilder().Select().From("T").WhereIn("Id", Array.Empty<int>()).AndGroup(g => { }).Build();
-        Assert.Equal("SELECT * FROM T", empty.CommandText);
+        var empty = new SqlBuilder().DeleteFrom("T").WhereIn("Id", Array.Empty<int>()).AndGroup(g => { }).Build();
+        Assert.Equal("DELETE FROM T WHERE 1 = 0 ", empty.CommandText);
         Assert.Empty(empty.Parameters);
 
         var first = new SqlBuilder().Select().From("T").OrGroup(g => g.Where("A", "=", 1)).Where("B", "=", 2).Build();
@@ -186,5 +186,10 @@ public class SqlBuilderTests
         Assert.Equal(["FullName", "Age"], table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
         Assert.Equal(typeof(int), table.Columns["Age"]!.DataType);
         Assert.Equal([["A", 1], ["B", DBNull.Value]], table.Rows.Cast<DataRow>().Select(r => r.ItemArray));
+
+        var empty = new SqlBuilder().StoredProcedure("dbo.SaveUsers").WithTableValuedParameter("Items", new List<UserDto>(), "dbo.UserType").Build();
+        var emptyTable = Assert.IsType<DataTable>(empty.Parameters[0].Value);
+        Assert.Equal(["FullName", "Age"], emptyTable.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+        Assert.Empty(emptyTable.Rows);
     }
 }

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 
 namespace Quantum.Data.SqlBuilder.Tests;
 
@@ -8,7 +9,8 @@ namespace Quantum.Data.SqlBuilder.Tests;
 public class UnitOfWorkTests
 {
     /// <summary>
-    /// Captura de identidad y de parámetro de salida, variables usadas en WHERE y en EXEC, y formato de cada valor.
+    /// Captura de identidad y de parámetro de salida, variables usadas en WHERE y en EXEC, y formato de cada valor,
+    /// que no depende de la cultura actual.
     /// </summary>
     [Fact]
     public void TransactionalScript_CapturesAndUsesVariables()
@@ -20,10 +22,16 @@ public class UnitOfWorkTests
 
         uow.AddAndCaptureIdentity(userId, b => b.InsertInto("Users").Values(new Dictionary<string, object?>
         {
-            { "Name", "O'Brien" }, { "Active", true }, { "Born", new DateTime(2000, 1, 2, 3, 4, 5) }, { "Total", 12.5m }
+            { "Name", "O'Brien" }, { "Active", true }, { "Born", new DateTime(2000, 1, 2, 3, 4, 5, 678) }, { "Total", 12.5m }
         }).Build());
         uow.Add(b => b.Update("Users").Set("Token", token).Set("Photo", new byte[] { 1, 255 }).Set("Note", null).Where("Id", "=", userId).Build());
         uow.AddAndCaptureOutputParameter(code, "Code", b => b.StoredProcedure("dbo.MakeCode").WithParameter("UserId", userId).WithParameter("Prefix", "U").Build());
+
+        var previousCulture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("es-ES");
+        string script;
+        try { script = uow.BuildTransactionalScript(); }
+        finally { CultureInfo.CurrentCulture = previousCulture; }
 
         Assert.Equal("""
             BEGIN TRY
@@ -34,7 +42,7 @@ public class UnitOfWorkTests
 
                 DECLARE @Name_0 NVARCHAR(7) = N'O''Brien';
                 DECLARE @Active_1 BIT = 1;
-                DECLARE @Born_2 DATETIME = '2000-01-02 03:04:05';
+                DECLARE @Born_2 DATETIME = '2000-01-02T03:04:05.678';
                 DECLARE @Total_3 DECIMAL(3,1) = 12.5;
                 INSERT INTO Users (Name, Active, Born, Total) VALUES (@Name_0, @Active_1, @Born_2, @Total_3);
                 SET @UserId = SCOPE_IDENTITY();
@@ -55,7 +63,7 @@ public class UnitOfWorkTests
                 THROW;
             END CATCH
 
-            """, uow.BuildTransactionalScript());
+            """, script);
     }
 
     /// <summary>
