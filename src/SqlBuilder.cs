@@ -502,7 +502,6 @@ public class SqlBuilder
             var propType = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
             dataTable.Columns.Add(name, propType);
         }
-        if (!values.Any()) return dataTable;
 
         foreach (var item in values)
         {
