@@ -555,7 +555,7 @@ public class SqlBuilder
                 sb.Append($"DELETE FROM {_tableName}");
                 break;
             case SqlCommandType.StoredProcedure:
-                sb.Append($"{_procName}");
+                sb.Append(_procName);
                 break;
         }
 
