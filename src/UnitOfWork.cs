@@ -17,7 +17,7 @@ public class UnitOfWork
         public SqlCommandResult Command { get; init; } = new();
         public ScriptVariable? CaptureVariable { get; set; }
         public string? OutputParameterName { get; set; }
-        public bool CaptureWithScopeIdentity { get; set; } // <-- Saber leer la identidad directamente al finalizar la consulta (SCOPE_IDENTITY())
+        public bool CaptureWithScopeIdentity { get; set; } // Lee la identidad con SCOPE_IDENTITY() al finalizar la consulta
     }
 
     private readonly List<CommandStep> _commandSteps = [];
