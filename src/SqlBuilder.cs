@@ -461,8 +461,8 @@ public class SqlBuilder
             for (int i = 0; i < subBuilder._whereClauses.Count; i++)
                 subBuilder._whereClauses[i] = Regex.Replace(subBuilder._whereClauses[i], @"@\w+", m => paramNameMap.TryGetValue(m.Value, out var mapped) ? mapped : m.Value);
 
-            var subClause = string.Join(subBuilder._useOrLogic ? " OR " : " AND ", subBuilder._whereClauses.Where(c => !c.StartsWith("AND ") && !c.StartsWith("OR ")));
-            foreach (var nestedGroup in subBuilder._whereClauses.Where(c => c.StartsWith("AND ") || c.StartsWith("OR "))) subClause += " " + nestedGroup;
+            var subClause = string.Join(subBuilder._useOrLogic ? " OR " : " AND ", subBuilder._whereClauses.Where(c => !StartsWithLogicOperator(c)));
+            foreach (var nestedGroup in subBuilder._whereClauses.Where(StartsWithLogicOperator)) subClause += " " + nestedGroup;
             var groupClause = $"({subClause})";
 
             if (_whereClauses.Any())
@@ -473,6 +473,8 @@ public class SqlBuilder
 
         return this;
     }
+
+    private static bool StartsWithLogicOperator(string clause) => clause.Trim().StartsWith("AND ") || clause.Trim().StartsWith("OR ");
 
     private Dictionary<string, object?> GetObjectProperties(object dto)
     {
@@ -562,8 +564,8 @@ public class SqlBuilder
         if (_whereClauses.Any())
         {
             var separator = _useOrLogic ? " OR " : " AND ";
-            var initialClause = string.Join(separator, _whereClauses.Where(c => !c.Trim().StartsWith("AND ") && !c.Trim().StartsWith("OR ")));
-            var subsequentClauses = string.Join(" ", _whereClauses.Where(c => c.Trim().StartsWith("AND ") || c.Trim().StartsWith("OR ")));
+            var initialClause = string.Join(separator, _whereClauses.Where(c => !StartsWithLogicOperator(c)));
+            var subsequentClauses = string.Join(" ", _whereClauses.Where(StartsWithLogicOperator));
             sb.Append($" WHERE {initialClause} {subsequentClauses}");
         }
 
